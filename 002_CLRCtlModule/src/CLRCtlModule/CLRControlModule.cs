@@ -7,6 +7,7 @@ using System.Configuration.Assemblies;
 using System.Resources;
 using System.IO;
 using System.Runtime.Remoting;
+using JaltaBex;
 
 
 namespace CLRCtlModule
