@@ -26,8 +26,8 @@ namespace JaltaBex {
 		}
 
 		/// <summary>
-		/// A null first item means the call has no arguments. Otherwise the item count must equal
-		/// the parameter count.
+		/// An empty array or a null first item means the call has no arguments. Otherwise the item
+		/// count must equal the parameter count.
 		/// </summary>
 		public void FindMethod (string Class, string MethodName, ref object [] Items) {
 
@@ -51,7 +51,7 @@ namespace JaltaBex {
 				if (String.Compare (MethodName, SelectMethod.Name, true) == 0) {
 					MatchedMethod = SelectMethod;
 					Params = SelectMethod.GetParameters ();
-					if (Items [0] != null) {
+					if (Items.Length > 0 && Items [0] != null) {
 						if (Params.Length == Items.Length) {
 						
 							ItemPointer = 0;
@@ -83,8 +83,8 @@ namespace JaltaBex {
 								}
 								// Type codes can agree while types differ: an enum has its
 								// underlying type's code, so an Int32 item is turned into the enum
-								// value.
-								if (ParamType != ItemType) {
+								// value. A by-ref item already has the element type.
+								if (ParamType != ItemType && ! ParamType.IsByRef) {
 									if (ParamType.IsEnum) {
 										Items [ItemPointer] = 
 												Enum.ToObject (ParamType, Items [ItemPointer]);
@@ -112,7 +112,7 @@ namespace JaltaBex {
 				ErrorDescription += "Class: " + Class + "\nMethod: " + MethodName + "\n";
 				// The message lists each item's type code, e.g. "P1: Int32", to compare against
 				// the method's signature.
-				if (Items [0] == null) {
+				if (Items.Length == 0 || Items [0] == null) {
 					ErrorDescription += "No Parameters\n";
 				}
 				else {

@@ -553,12 +553,12 @@ namespace JaltaBex
             {
                 try
                 {
-                    // Index 15 is the prefix's trailing '_'. When that character is '@', one more
-                    // character is skipped before the field name.
-                    if (ObjectIdentifier[15] == '@')
-                        fieldName = ObjectIdentifier.Substring(16);
+                    // The field name follows the 16-character prefix. When the character after
+                    // the prefix is '@', one more character is skipped before the field name.
+                    if (ObjectIdentifier[16] == '@')
+                        fieldName = ObjectIdentifier.Substring(17);
                     else
-                        fieldName = ObjectIdentifier.Substring(15);
+                        fieldName = ObjectIdentifier.Substring(16);
                     fInfo = loadedObject.GetType().GetField(fieldName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
                     if (fInfo != null)
                     {
@@ -958,12 +958,11 @@ namespace JaltaBex
 
                 if ( _ctl.HasChildren)
                 {
-                    // Reassigning ctlEnum would lose the parent's place. The recursion then runs
-                    // MoveNext on the child enumerator, which ends the parent loop after this
-                    // control.
-                    ctlEnum = _ctl.Controls.GetEnumerator();
-                    _ret = ctlEnum.MoveNext(); //This call will not fail
-                    TabZtree(ctlEnum, ref lastTabidx, ref firstTabidx,
+                    // The children get an enumerator of their own, so ctlEnum keeps the parent's
+                    // place.
+                    IEnumerator childEnum = _ctl.Controls.GetEnumerator();
+                    childEnum.MoveNext(); //This call will not fail
+                    TabZtree(childEnum, ref lastTabidx, ref firstTabidx,
                         ref firstTabCtl, ref focusCtl, keyCode, shifted);
                 }
                 if (_ctl.TabStop)

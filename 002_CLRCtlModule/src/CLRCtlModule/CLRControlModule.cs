@@ -1786,13 +1786,13 @@ internal static class CLRControlModule
 
 			try 
 			{
- 				if ( ObjectIdentifier[15] == '@' )
+ 				if ( ObjectIdentifier[16] == '@' )
 				{
-						fieldName = ObjectIdentifier.Substring(16);
+						fieldName = ObjectIdentifier.Substring(17);
 				}
 				else
 				{
-					fieldName = ObjectIdentifier.Substring(15);
+					fieldName = ObjectIdentifier.Substring(16);
 				}
 				tp = objRec.ObjectInstance.GetType();
 				// Only public instance fields are searched, ignoring case. If no field matches,
@@ -2128,10 +2128,11 @@ internal static class CLRControlModule
 			ctl = (Control)ctlEnum.Current;
 			if ( ctl.HasChildren)
 			{
-				// Children are visited before the control itself is tested.
-				ctlEnum = ctl.Controls.GetEnumerator();
-				gotone = ctlEnum.MoveNext();
-				TabZtree(ctlEnum,ref lastTabIdx, ref firstTabidx, ref firstTabCtl, ref focusCtl, keyCode, shifted);
+				// Children are visited before the control itself is tested, with an enumerator
+				// of their own, so this level's enumerator keeps its place.
+				IEnumerator childEnum = ctl.Controls.GetEnumerator();
+				childEnum.MoveNext();
+				TabZtree(childEnum,ref lastTabIdx, ref firstTabidx, ref firstTabCtl, ref focusCtl, keyCode, shifted);
 			}
 			if ( ctl.TabStop)
 			{
