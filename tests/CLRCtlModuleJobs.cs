@@ -89,6 +89,9 @@ public class CLRCtlModuleJobs
             Reply byFile = runtime.Call("LoadEntity '' '' guest-by-file.xml '' '' '' ''");
             Assert.Equal("0 4", byFile.Return + " " + byFile.Out);
             Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0").Return);
+            Assert.Equal("0", runtime.Call("LoadEntity Guest '' '' '' '' '' GuestExtra.netmodule").Return);
+            Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Extra 0 0").Return);
+            Assert.Equal("-4", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0").Return);
 
             Reply bad = runtime.Call("LoadEntity '' '' bad.xml '' '' '' ''");
             Assert.Equal("-3", bad.Return);

@@ -42,7 +42,7 @@ public class JaltaBexJobs
     }
 
     [Fact]
-    public void LoadEntityLoadsByNameStrongNameAndDescriptor()
+    public void LoadEntityLoadsByNameStrongNameDescriptorAndModule()
     {
         using (Runtime runtime = new Runtime().Place("guest-by-name.xml", "").Place("guest-by-file.xml", "").Start("com"))
         {
@@ -52,6 +52,9 @@ public class JaltaBexJobs
             Assert.Equal("0", runtime.Call("LoadEntity '' '' guest-by-name.xml '' '' '' ''").Return);
             Assert.Equal("0", runtime.Call("LoadEntity '' '' guest-by-file.xml '' '' '' ''").Return);
             Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null").Return);
+            Assert.Equal("0", runtime.Call("LoadEntity Guest '' '' '' '' '' GuestExtra.netmodule").Return);
+            Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Extra 0 0 null").Return);
+            Assert.Equal("-4", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null").Return);
 
             Reply bad = runtime.Call("LoadEntity '' '' bad.xml '' '' '' ''");
             Assert.Equal("-3", bad.Return);

@@ -35,7 +35,7 @@ sealed class Runtime : IDisposable
             if (new[] { ".exe", ".dll", ".so", ".config" }.Contains(Path.GetExtension(file)))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
         }
-        Place("bin/Guest.dll", "");
+        Place("bin/Guest.dll", "").Place("bin/GuestExtra.netmodule", "");
     }
 
     /// <summary>Copies a file of tests/data into the given folder under the module folder.</summary>
