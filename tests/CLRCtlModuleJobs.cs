@@ -200,6 +200,9 @@ public class CLRCtlModuleJobs
             runtime.Call("SetCtlTab focus 9 0 " + handle);
             Assert.Equal("0", runtime.Call("SetCtlTab 0 9 0 " + handle).Return);
             Assert.Equal("'text0'", Read(runtime, handle, "FocusedName"));
+            runtime.Call("SetCtlTab focus 9 0 " + handle);
+            Assert.Equal("0", runtime.Call("SetCtlTab focus 9 0 99").Return);
+            Assert.Equal("'text2'", Read(runtime, handle, "FocusedName"));
         }
     }
 
@@ -215,6 +218,7 @@ public class CLRCtlModuleJobs
             Assert.Equal("'setup 7 from " + Path.GetFileName(runtime.Folder) + ";unhook;'", Read(runtime, handle, "ReadLog"));
             Assert.Equal(container + " 'none'", Read(runtime, Load(runtime), "SizeOf", container));
             Assert.Equal("-10", runtime.Call("ExecFunction " + handle + " ReadTitle '' &''").Return);
+            Assert.Equal("0", runtime.Call("JaltaBexDispose 99").Return);
         }
     }
 
@@ -224,12 +228,15 @@ public class CLRCtlModuleJobs
         using (Runtime runtime = Started(new Runtime().Place("bin/Guest.Screen.dll", "")))
         {
             string first = Load(runtime, "0 1");
-            runtime.Call("GetContainer window 0 0 0 0");
+            string container = runtime.Call("GetContainer window 0 0 0 0").Out;
             Load(runtime, "0 2");
             Assert.Equal("0", runtime.Call("Shutdown x").Return);
+            // The runtime starts the module again to look at what Shutdown left.
+            Assert.Equal("0", runtime.Call("StartUp x").Return);
             string folder = Path.GetFileName(runtime.Folder);
             Assert.Equal("'setup 1 from " + folder + ";setup 2 from " + folder + ";unhook;unhook;'", Read(runtime, first, "ReadLog"));
             Assert.Equal("-10", runtime.Call("ExecFunction " + first + " ReadTitle '' &''").Return);
+            Assert.Equal(container + " 'none'", Read(runtime, Load(runtime), "SizeOf", container));
         }
     }
 
