@@ -84,6 +84,7 @@ public class JaltaBexJobs
         {
             Assert.Equal("2 3 'int 5'", Read(runtime, "jOIN", "2 3"));
             Assert.Equal("'a' 'b' 'string ab'", Read(runtime, "Join", "a b"));
+            Assert.Equal("'a' null 'string a'", Read(runtime, "Join", "a null"));
             Assert.Equal("Dark 'Dark'", Read(runtime, "Tint", "2"));
             Assert.Equal("42", runtime.Call("ExecFunction Double '' &21").Items);
         }
@@ -107,8 +108,8 @@ public class JaltaBexJobs
     {
         using (Runtime runtime = Loaded(new Runtime()))
         {
-            Reply missing = runtime.Call("ExecFunction Nope '' 1 a");
-            Assert.Equal("-2 Method Not Found\\nClass: Guest.Screen\\nMethod: Nope\\nP1: Int32\\nP2: String\\n",
+            Reply missing = runtime.Call("ExecFunction Nope '' 1 a null");
+            Assert.Equal("-2 Method Not Found\\nClass: Guest.Screen\\nMethod: Nope\\nP1: Int32\\nP2: String\\nP3: Empty\\n",
                 missing.Return + " " + missing.Error);
             Reply failing = runtime.Call("ExecFunction Fail '' null");
             Assert.Equal("-6 the guest failed", failing.Return + " " + failing.Error);

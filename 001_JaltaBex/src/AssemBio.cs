@@ -62,7 +62,9 @@ namespace JaltaBex {
 								MethodFound = false;
 								ParamType = Param.ParameterType;
 								ParamTypeCode = Type.GetTypeCode (ParamType);
-								ItemType = Items [ItemPointer].GetType ();
+								// A null item fits any parameter: Invoke passes it as null, or as a
+								// value type's default.
+								ItemType = Items [ItemPointer] == null ? ParamType : Items [ItemPointer].GetType ();
 								ItemTypeCode = Type.GetTypeCode (ItemType);
 								if (ParamTypeCode != ItemTypeCode) {
 									// By-ref parameters report TypeCode.Object. They are accepted
@@ -83,8 +85,9 @@ namespace JaltaBex {
 								}
 								// Type codes can agree while types differ: an enum has its
 								// underlying type's code, so an Int32 item is turned into the enum
-								// value. A by-ref item already has the element type.
-								if (ParamType != ItemType && ! ParamType.IsByRef) {
+								// value. A by-ref item already has the element type, and an item of
+								// the parameter's class or a subclass of it is passed as it is.
+								if (! ParamType.IsAssignableFrom (ItemType) && ! ParamType.IsByRef) {
 									if (ParamType.IsEnum) {
 										Items [ItemPointer] = 
 												Enum.ToObject (ParamType, Items [ItemPointer]);
@@ -118,7 +121,8 @@ namespace JaltaBex {
 				else {
 					ItemPointer = 0;
 					while (ItemPointer < Items.Length) {
-						ItemType = Items [ItemPointer].GetType ();
+						// A null item shows as Empty.
+						ItemType = Items [ItemPointer] == null ? null : Items [ItemPointer].GetType ();
 						ItemTypeCode = Type.GetTypeCode (ItemType);
 						ErrorDescription += "P" + (ItemPointer + 1).ToString () + ": " +
 									ItemTypeCode.ToString () + "\n";

@@ -47,7 +47,7 @@ namespace Guest
 
         public void ReadTitle(ref string title) { title = Title; }
 
-        public void Describe(Screen other, ref string text) { text = other.Title; }
+        public void Describe(UserControl other, ref string text) { text = ((Screen)other).Title; }
 
         public void Touch() { Log += "touch;"; }
 
