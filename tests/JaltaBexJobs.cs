@@ -47,7 +47,10 @@ public class JaltaBexJobs
         using (Runtime runtime = new Runtime().Place("guest-by-name.xml", "").Place("guest-by-file.xml", "").Start("com"))
         {
             File.WriteAllText(Path.Combine(runtime.Folder, "bad.xml"), "<AssemblyDescriptor><Assembly>Guest");
+            File.WriteAllText(Path.Combine(runtime.Folder, "gone.xml"), "<AssemblyDescriptor><FilePath>Gone.dll</FilePath></AssemblyDescriptor>");
             Assert.Equal("0", runtime.Call("LoadEntity Guest '' '' '' '' '' guest.DLL").Return);
+            Assert.Equal("0", runtime.Call("LoadEntity System.Drawing b03f5f7f11d50a3a '' '' '' '' ''").Return);
+            Assert.Equal("0", runtime.Call("LoadEntity Guest '' '' '' fr '' ''").Return);
             Assert.Equal("0", runtime.Call("LoadEntity Guest 14067e67d9a9d78c '' 1.2.0.0 neutral '' ''").Return);
             Assert.Equal("0", runtime.Call("LoadEntity '' '' guest-by-name.xml '' '' '' ''").Return);
             Assert.Equal("0", runtime.Call("LoadEntity '' '' guest-by-file.xml '' '' '' ''").Return);
@@ -55,7 +58,14 @@ public class JaltaBexJobs
             Assert.Equal("0", runtime.Call("LoadEntity Guest '' '' '' '' '' GuestExtra.netmodule").Return);
             Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Extra 0 0 null").Return);
             Assert.Equal("-4", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null").Return);
+            runtime.Call("LoadEntity '' '' guest-by-file.xml '' '' '' ''");
+            Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null").Return);
+            runtime.Call("LoadEntity Guest '' '' '' '' '' GuestExtra.netmodule");
+            runtime.Call("LoadEntity Guest '' '' '' '' '' ''");
+            Assert.Equal("0", runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null").Return);
 
+            Assert.Equal("-3", runtime.Call("LoadEntity Nowhere '' '' '' '' '' ''").Return);
+            Assert.Equal("-3", runtime.Call("LoadEntity '' '' gone.xml '' '' '' ''").Return);
             Reply bad = runtime.Call("LoadEntity '' '' bad.xml '' '' '' ''");
             Assert.Equal("-3", bad.Return);
             Assert.Contains("end of file", bad.Error);

@@ -219,14 +219,23 @@ namespace JaltaBex
                 //It did not have AssemblyValues ( AssemblyName,publicKeyToken etc. )
                 if (axml.filePath.Length > 0)
                 {
-                    // LoadFrom throws rather than return null when the file is missing, and that
-                    // exception is not caught here.
-                    assy = Assembly.LoadFrom(axml.filePath);
+                    // LoadFrom throws rather than return null when the file is missing.
+                    try
+                    {
+                        assy = Assembly.LoadFrom(axml.filePath);
+                    }
+                    catch (Exception x)
+                    {
+                        this.lastErrorMsg = x.Message;
+                        return (int)errorReturns.ASSEMBLY_NOT_FOUND;
+                    }
                     if (assy == null)
                     {
                         this.lastErrorMsg = axml.Assembly + " Assembly not found";
                         return (int)errorReturns.ASSEMBLY_NOT_FOUND;
                     }
+                    // The whole assembly is searched, not a module chosen by an earlier load.
+                    loadedModule = null;
                     return 0;
                 }
                 else if (axml.lastErrorMsg != null && axml.lastErrorMsg.Length > 0)
@@ -355,19 +364,28 @@ namespace JaltaBex
                 aName.Version = new Version(assemblyVersion);
             }
 
-            // Culture is never added to ltype, so it goes into the display name only when a strong
-            // name or version is also given.
+            if (culture.Length > 0)
+                ltype |= loadTypes.CULTURE;
             if (((int)ltype & (int)(loadTypes.STRONG | loadTypes.CULTURE | loadTypes.VERSION)) > 0)
             {
-                // The display name always lists Version, publicKeyToken and culture, even when
-                // some of them are empty.
+                // The display name lists only the parts that were given: the loader rejects an
+                // empty Version or publicKeyToken.
                 sb.Append(assemblyName);
-                sb.Append(cstrhldr);
-                sb.Append("Version="); sb.Append(assemblyVersion);
-                sb.Append(cstrhldr);
-                sb.Append("publicKeyToken="); sb.Append(strongName);
-                sb.Append(cstrhldr);
-                sb.Append("culture="); sb.Append(culture);
+                if (assemblyVersion.Length > 0)
+                {
+                    sb.Append(cstrhldr);
+                    sb.Append("Version="); sb.Append(assemblyVersion);
+                }
+                if (strongName.Length > 0)
+                {
+                    sb.Append(cstrhldr);
+                    sb.Append("publicKeyToken="); sb.Append(strongName);
+                }
+                if (culture.Length > 0)
+                {
+                    sb.Append(cstrhldr);
+                    sb.Append("culture="); sb.Append(culture);
+                }
                 loadType = sb.ToString();
                 this.lastErrorMsg = sb.ToString();
             }
@@ -376,9 +394,16 @@ namespace JaltaBex
                 loadType = assemblyName;
                 this.lastErrorMsg = assemblyName;
             }
-            // Assembly.Load throws when it cannot resolve the name, and that exception is not
-            // caught here, so it reaches the COM caller.
-            assy = Assembly.Load(loadType);
+            // Assembly.Load throws when it cannot resolve the name; <module folder>\<name>.dll is
+            // tried next.
+            try
+            {
+                assy = Assembly.Load(loadType);
+            }
+            catch (Exception)
+            {
+                assy = null;
+            }
             if (assy == null)
             {
                 subfilePath = moduleFilePath + "\\" + assemblyName + ".dll";
@@ -411,7 +436,8 @@ namespace JaltaBex
             if (i != -1)
                 cmpModuleName = cmpModuleName.Substring(++i);
             // A module is loaded only when it is named and differs, ignoring case, from the
-            // assembly's own file. Otherwise loadedModule keeps any value it had before.
+            // assembly's own file. Otherwise the whole assembly is searched.
+            loadedModule = null;
             if ( moduleName != null && moduleName.Length > 0
                 && String.Compare(moduleName, cmpModuleName, true) != 0)
             {
