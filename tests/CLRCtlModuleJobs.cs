@@ -168,12 +168,13 @@ public class CLRCtlModuleJobs
             string handle = Load(runtime);
             string windowSize = Read(runtime, handle, "SizeOf", window).Replace(window, "");
             Assert.Equal(empty.Out + windowSize, Read(runtime, handle, "SizeOf", empty.Out));
+            Assert.Equal(empty.Out + " '0,0'", Read(runtime, handle, "PlaceOf", empty.Out));
 
             string container = runtime.Call("GetContainer window 10 10 50 50").Out;
             Assert.Equal(container + " '300x200'", Read(runtime, handle, "SizeOf", container));
-            Reply loaded = runtime.Call("LoadContainer container 0 0 0 0");
+            Reply loaded = runtime.Call("LoadContainer container 10 20 0 0");
             Assert.Equal("0", loaded.Return);
-            Assert.NotEqual("0", loaded.Out);
+            Assert.Equal(loaded.Out + " '20,10'", Read(runtime, handle, "PlaceOf", loaded.Out));
             Assert.Equal("'text0'", Read(runtime, handle, "FocusedName"));
         }
     }

@@ -147,6 +147,7 @@ public class JaltaBexJobs
             runtime.Call("LoadNameSpaceClass Guest.Screen 0 0 null");
             string windowSize = Read(runtime, "SizeOf", window).Replace(window, "");
             Assert.Equal(reply.Out + windowSize, Read(runtime, "SizeOf", reply.Out));
+            Assert.Equal(reply.Out + " '0,0'", Read(runtime, "PlaceOf", reply.Out));
         }
     }
 
@@ -156,9 +157,9 @@ public class JaltaBexJobs
         using (Runtime runtime = Loaded(new Runtime()))
         {
             runtime.Call("GetContainer window 0 0 0 0");
-            Reply loaded = runtime.Call("LoadContainer container 0 0 0 0");
+            Reply loaded = runtime.Call("LoadContainer container 10 20 0 0");
             Assert.Equal("0", loaded.Return);
-            Assert.NotEqual("0", loaded.Out);
+            Assert.Equal(loaded.Out + " '20,10'", Read(runtime, "PlaceOf", loaded.Out));
             Assert.Equal("'text0'", Read(runtime, "FocusedName"));
         }
     }

@@ -32,9 +32,14 @@ namespace JaltaBex {
 			rect.top = inTop;
 			rect.right = inRight;
 			rect.bottom = inBottom;
-			// All-zero bounds mean "use the host window's rectangle".
+			// All-zero bounds mean "use the host window's rectangle". It comes in screen
+			// coordinates, and the container is a child of that window, so it takes its size at
+			// the window's own top left corner.
 			if (rect.left + rect.top + rect.right + rect.bottom == 0) {
 				GetWindowRect ((Int32) hWnd, &rect);
+				rect.right -= rect.left;
+				rect.bottom -= rect.top;
+				rect.left = rect.top = 0;
 			}
 			left = rect.left;
 			top = rect.top;
@@ -53,9 +58,11 @@ namespace JaltaBex {
 
 		public IntPtr AddToContainer (ref object Obj, int inTop, int inLeft, int inRight, int inBottom) {
 			Control NowFor = (Control) Obj;
-			// Size is applied only when right and bottom are positive, e.g. top 10 and bottom 40
-			// give height 30. Otherwise the control keeps its own size.
+			// Place and size are applied only when right and bottom are positive, e.g. top 10 and
+			// bottom 40 give height 30. Otherwise the control keeps its own place and size.
 			if (inRight > 0 && inBottom > 0) {
+				NowFor.Top = inTop;
+				NowFor.Left = inLeft;
 				NowFor.Height = inBottom - inTop;
 				NowFor.Width = inRight - inLeft;
 			}

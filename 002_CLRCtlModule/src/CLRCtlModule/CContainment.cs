@@ -27,8 +27,12 @@ namespace CLRCtlModule {
 
       r.left = inLeft;    r.top = inTop;      r.right = inRight;     r.bottom = inBottom;
       // The test is on the sum, so any bounds adding to zero, such as -10, 0, 10, 0, also fall
-      // back to the parent window's own rectangle.
-      if (r.left + r.top + r.right + r.bottom == 0) GetWindowRect((int)hWnd, ref r);
+      // back to the parent window's own rectangle. It comes in screen coordinates, and this is a
+      // child of that window, so it takes its size at the window's own top left corner.
+      if (r.left + r.top + r.right + r.bottom == 0) {
+        GetWindowRect((int)hWnd, ref r);
+        r.right -= r.left;     r.bottom -= r.top;     r.left = r.top = 0;
+      }
       
       // These and hWnd must be set before CreateControl below, because CreateParams reads them
       // when the native window is made.
@@ -51,9 +55,10 @@ namespace CLRCtlModule {
       // Obj must be a Control or the cast throws.
       Control ctrl=(Control)Obj;
 
-      // Sizing only applies when both right and bottom are positive; otherwise the control keeps
-      // its own size.
+      // Place and size only apply when both right and bottom are positive; otherwise the control
+      // keeps its own place and size.
       if (inRight > 0 && inBottom > 0) {
+        ctrl.Top = inTop;   ctrl.Left = inLeft;
         ctrl.Height = inBottom - inTop;
         ctrl.Width = inRight - inLeft;
       }

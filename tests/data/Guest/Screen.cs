@@ -62,6 +62,13 @@ namespace Guest
             size = control == null || control.IsDisposed ? "none" : control.Width + "x" + control.Height;
         }
 
+        /// <summary>The place of the window of that handle in its parent.</summary>
+        public void PlaceOf(int handle, ref string place)
+        {
+            Control control = Control.FromHandle((IntPtr)handle);
+            place = control.Left + "," + control.Top;
+        }
+
         /// <summary>The name of the control inside this one that has the focus.</summary>
         public void FocusedName(ref string name)
         {
