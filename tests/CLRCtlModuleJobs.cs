@@ -216,6 +216,7 @@ public class CLRCtlModuleJobs
             string container = runtime.Call("GetContainer window 0 0 0 0").Out;
             runtime.Call("LoadContainer container 0 0 0 0");
             Assert.Equal("0", runtime.Call("JaltaBexDispose " + handle).Return);
+            Assert.Equal("0", runtime.Call("JaltaBexDispose " + handle).Return);
             Assert.Equal("'setup 7 from " + Path.GetFileName(runtime.Folder) + ";unhook;'", Read(runtime, handle, "ReadLog"));
             Assert.Equal(container + " 'none'", Read(runtime, Load(runtime), "SizeOf", container));
             Assert.Equal("-10", runtime.Call("ExecFunction " + handle + " ReadTitle '' &''").Return);

@@ -195,7 +195,8 @@ public class JaltaBexJobs
             string container = runtime.Call("GetContainer window 0 0 0 0").Out;
             runtime.Call("LoadContainer container 0 0 0 0");
             runtime.Call("JaltaBexDispose");
-            Assert.EndsWith(";unhook;'", Read(runtime, "ReadLog"));
+            runtime.Call("JaltaBexDispose");
+            Assert.Equal("'setup 7 from " + Path.GetFileName(runtime.Folder) + ";unhook;'", Read(runtime, "ReadLog"));
             Assert.Equal(container + " 'none'", Read(runtime, "SizeOf", container));
         }
     }

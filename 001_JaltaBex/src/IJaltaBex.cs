@@ -154,6 +154,7 @@ namespace JaltaBex
                 MethodInfo method = this.eventType.GetMethod("UnHookHandlers");
                 pArameters[0] = this.loadedObject;
                 method.Invoke(this.loadedeventObj, pArameters);
+                this.loadedeventObj = null;
             }
             if (this.containerObj == null)
                 return;

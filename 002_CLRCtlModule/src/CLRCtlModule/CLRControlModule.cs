@@ -411,6 +411,7 @@ internal static class CLRControlModule
 				// UnHookHandlers gets the instance before it is cleared below, so the handler
 				// object can detach from the live control.
 				mh.Invoke(((CLRObjectRecord)CLRObjectData[i]).EventObjInstance,mp);
+				((CLRObjectRecord)CLRObjectData[i]).EventObjInstance = null;
 			}
 
 			if (((CLRObjectRecord)CLRObjectData[i]).ContainerObj != null )
@@ -506,6 +507,7 @@ internal static class CLRControlModule
 			object[]	mp = new object[1];
 			mp[0] = ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ObjectInstance;
 			mh.Invoke(((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).EventObjInstance,mp);
+			((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).EventObjInstance = null;
 		}
 
 		if (((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj != null )
