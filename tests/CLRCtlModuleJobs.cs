@@ -239,6 +239,7 @@ public class CLRCtlModuleJobs
             Assert.Equal("'setup 1 from " + folder + ";setup 2 from " + folder + ";unhook;unhook;'", Read(runtime, first, "ReadLog"));
             Assert.Equal("-10", runtime.Call("ExecFunction " + first + " ReadTitle '' &''").Return);
             Assert.Equal(container + " 'none'", Read(runtime, Load(runtime), "SizeOf", container));
+            Assert.Equal("0", runtime.Call("Shutdown x").Return);
         }
     }
 
