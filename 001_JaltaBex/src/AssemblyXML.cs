@@ -87,6 +87,7 @@ namespace JaltaBex {
 				}
 			}
 			catch (Exception Ex) {
+				rdr.Close ();
 				Exception InEx = Ex.InnerException;
 				if (InEx != null && InEx.Message.Length > 0) {
 					lastErrorMsg = InEx.Message;

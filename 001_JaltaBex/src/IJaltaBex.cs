@@ -141,6 +141,11 @@ namespace JaltaBex
                 catch (Exception)
                 {   
                 }
+                finally
+                {
+                    if (fs != null)
+                        fs.Close();
+                }
             }
         }
 
@@ -589,9 +594,10 @@ namespace JaltaBex
                     fInfo = loadedObject.GetType().GetField(fieldName, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
                     if (fInfo != null)
                     {
-                        // A non-null Items[0] sets the field. A null Items[0] reads it into
-                        // meth_ret. A field that is not found does nothing and still returns 0.
-                        if (Items[0] != null)
+                        // The set prefix with a non-null Items[0] sets the field. Otherwise the
+                        // field is read into meth_ret. A field that is not found does nothing and
+                        // still returns 0.
+                        if (Items[0] != null && ObjectIdentifier.IndexOf("garrerenfld_set_") == 0)
                         {
                             fInfo.SetValue(loadedObject, Items[0]);
                         }
@@ -629,9 +635,11 @@ namespace JaltaBex
             for (int x = 0; x < Items.Length; x++)
             {
             Marshal_Item[0] = Items[x];
-                AddMarshalParams(this.MrMarshal, this.MrMarshalObj, Marshal_Item);
+                if (AddMarshalParams(this.MrMarshal, this.MrMarshalObj, Marshal_Item) != 0)
+                    return (int)errorReturns.METHOD_FAILED;
             }
-            AddMarshalParams(this.MrMarshal, this.MrMarshalObj, meth_ret);
+            if (AddMarshalParams(this.MrMarshal, this.MrMarshalObj, meth_ret) != 0)
+                return (int)errorReturns.METHOD_FAILED;
             MarshalMakeShare(this.MrMarshal, this.MrMarshalObj);
             return 0;
         }
