@@ -141,7 +141,9 @@ namespace Wrun32
             }
             if (name == "GetContainer" && result == "0")
                 ShowContainer(Convert.ToInt32(arguments[parameters.Length - 1]));
-            return shown + "\t=> " + result + "\tout:" + outs + "\titems:" + items + "\terror: " + Show(LastError());
+            // After a Shutdown that succeeded, the functions it registered are freed.
+            string error = name == "Shutdown" && result == "0" ? null : LastError();
+            return shown + "\t=> " + result + "\tout:" + outs + "\titems:" + items + "\terror: " + Show(error);
         }
 
         /// <summary>

@@ -239,6 +239,13 @@ internal static class CLRControlModule
              catch (Exception)
              {
              }
+             finally
+             {
+                 if ( eventIni != null )
+                 {
+                     eventIni.Close();
+                 }
+             }
 		 }
 	}
 
@@ -459,9 +466,12 @@ internal static class CLRControlModule
 
 		gchLoadEntity.Free();
 		gchLoadNameSpaceClass.Free();
+		gchExecFunction.Free();
 		gchGetContainer.Free();
 		gchLoadContainer.Free();
 		gchSetCtlTab.Free();
+		gchJaltaBexDispose.Free();
+		gchGetLastErrorMessage.Free();
 
 		return S_OK;
 	}
@@ -866,18 +876,27 @@ internal static class CLRControlModule
 		    ((loadedTypes & loadTypes.STRONG)> 0) ||
 		    ((loadedTypes & loadTypes.VERSION) > 0) )
 		{
-			// Every part is appended even when empty, giving e.g. "Name, Version=,
-			// publicKeyToken=, culture=" when only the name was given.
+			// Only the parts given are appended, e.g. "Name, Version=1.0.0.0": the loader
+			// rejects an empty Version or publicKeyToken.
 			sb.Append(assemblyName);
-			sb.Append(seperator);
-			sb.Append("Version=");
-			sb.Append(assemblyVersion);
-			sb.Append(seperator);
-			sb.Append("publicKeyToken=");
-			sb.Append(strongName);
-			sb.Append(seperator);
-			sb.Append("culture=");
-			sb.Append(culture);	
+			if (assemblyVersion.Length > 0)
+			{
+				sb.Append(seperator);
+				sb.Append("Version=");
+				sb.Append(assemblyVersion);
+			}
+			if (strongName.Length > 0)
+			{
+				sb.Append(seperator);
+				sb.Append("publicKeyToken=");
+				sb.Append(strongName);
+			}
+			if (culture.Length > 0)
+			{
+				sb.Append(seperator);
+				sb.Append("culture=");
+				sb.Append(culture);
+			}
 			asname = sb.ToString();
 
 			// The display name is stored up front, so a later "Assembly not found" message names
@@ -1619,21 +1638,22 @@ internal static class CLRControlModule
 
 				if (Items.Length > 0)
 				{
-					// On this path every element of Items must be non-null, because its runtime
-					// type builds the signature that GetMethod matches exactly.
+					// The runtime types of the items build the signature that GetMethod matches
+					// exactly; a null item stands as object.
 					Type[] types = new Type[Items.Length];
 					for (int i = 0; i < Items.Length; i++)
 					{
+						Type itemType = Items[i] == null ? typeof(object) : Items[i].GetType();
 						// Pass types above 16000 are looked up as by-reference parameters, so the
 						// method signature must use ref or out for that position.
 						if (passType[i] > 16000)
 						{
 							//Ref call
-							types[i] = Items[i].GetType().MakeByRefType();
+							types[i] = itemType.MakeByRefType();
 						}
 						else
 						{
-							types[i] = Items[i].GetType();
+							types[i] = itemType;
 						}
 					}
 					objType = objRec.ObjectInstance.GetType();
@@ -1803,10 +1823,9 @@ internal static class CLRControlModule
 			  
 				if ( field != null )
 			   {
-					// Read or write is decided only by Items[0]. A non-null value is stored in the
-					// field, while null reads the field into results. The get_ or set_ prefix does
-					// not decide it.
-					if (Items[0] != null)
+					// The set prefix with a non-null Items[0] stores it in the field. Otherwise
+					// the field is read into results.
+					if (Items[0] != null && ObjectIdentifier.IndexOf("garrerenfld_set_") == 0)
 					{
 						field.SetValue(objRec.ObjectInstance,Items[0]);
 					}
@@ -1861,9 +1880,15 @@ internal static class CLRControlModule
 		for(int i = 0; i < Items.Length; i++)
 		{
 			methParams[0] = Items[i];
-			AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,methParams);
+			if (AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,methParams) != S_OK)
+			{
+				return -10;
+			}
 		}
-		AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,results);
+		if (AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,results) != S_OK)
+		{
+			return -10;
+		}
 		MarshalMakeShare(objRec.MrMarshal,objRec.MrMarshalObj);
 		lastErrorMsg = "No Error";
 
