@@ -2,7 +2,7 @@ using System.IO;
 using Xunit;
 
 /// <summary>
-/// The jobs of 002_CLRCtlModule, run from the runtime's stand-in as `wrun32 clr`: StartUp and
+/// The jobs of CLRCtlModule, run from the runtime's stand-in as `wrun32 clr`: StartUp and
 /// Shutdown by name, every other function through atermmgr. Under Mono the parameter store can't be
 /// created, so ExecFunction ends in -10 with Mono's message after it has run the method and written
 /// back the items, and returned objects get no handles; these tests check what comes before that.

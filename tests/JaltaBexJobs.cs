@@ -2,7 +2,7 @@ using System.IO;
 using Xunit;
 
 /// <summary>
-/// The jobs of 001_JaltaBex, run from the runtime's stand-in as `wrun32 com`. Under Mono the
+/// The jobs of JaltaBex, run from the runtime's stand-in as `wrun32 com`. Under Mono the
 /// parameter store can't be created, so ExecFunction ends in -6 with Mono's message after it has
 /// run the method and written back the items, which is what these tests check.
 /// </summary>
