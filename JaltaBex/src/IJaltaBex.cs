@@ -892,7 +892,7 @@ namespace JaltaBex
             Control _firstTabCtl = null;
             Control _ctl = null;
             // Does nothing until a container with a live window exists.
-            if (this.containerObj == null || this.containerObj.Handle == (System.IntPtr)0)
+            if (this.containerObj == null || this.containerObj.Handle == IntPtr.Zero)
                 return 0;
             ctlEnum = this.containerObj.Controls.GetEnumerator();
             if (ctlEnum == null)
@@ -909,7 +909,7 @@ namespace JaltaBex
                 _retPair = ctlEnum.MoveNext();
                 if (_retPair)
                     TabZtree(ctlEnum, ref _lastTabidx, ref _firstTabidx,
-                        ref _firstTabCtl, ref _focusCtl, 9, 0);
+                        ref _firstTabCtl, ref _focusCtl, (int)Keys.Tab, 0);
             }
             if (_firstTabCtl != null)
                 _firstTabCtl.Focus();
@@ -932,7 +932,7 @@ namespace JaltaBex
             Control _focusCtl = null;
             Control _firstTabCtl = null;
             Control _ctl = null;
-            if (this.containerObj == null || this.containerObj.Handle == (System.IntPtr)0)
+            if (this.containerObj == null || this.containerObj.Handle == IntPtr.Zero)
                 return 0;
 
             if ( hWnd == 0 )
@@ -1002,7 +1002,7 @@ namespace JaltaBex
                 }
                 if (_ctl.TabStop)
                 {
-                    if (9 == keyCode && shifted == 0)
+                    if ((int)Keys.Tab == keyCode && shifted == 0)
                     {
                         if (_ctl.TabIndex > lastTabidx)
                         {
@@ -1020,7 +1020,7 @@ namespace JaltaBex
                             firstTabCtl = _ctl;
                         }
                     }
-                    else if (9 == keyCode && shifted == 1)
+                    else if ((int)Keys.Tab == keyCode && shifted == 1)
                     {
                         if (_ctl.TabIndex < lastTabidx)
                         {

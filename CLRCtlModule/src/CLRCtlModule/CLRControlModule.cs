@@ -382,7 +382,7 @@ internal static class CLRControlModule
 			}
 			// Any failed export fails startup with -6. Exports registered before the failure stay
 			// registered.
-			return -6;
+			return (int)errorReturns.DELEGATE_EXPORT_FAILED;
 		}
 
 		if (logging)
@@ -442,7 +442,7 @@ internal static class CLRControlModule
 						}
 						// The first failing container stops shutdown with -7. Records after it are
 						// not processed.
-						return -7;
+						return (int)errorReturns.SHUTDOWN_FAILED;
 					}
 					else if (ex.Message.Length > 0)
 					{
@@ -456,7 +456,7 @@ internal static class CLRControlModule
 					{
 						LogMessage(lastErrorMsg);
 					}
-					return -7;
+					return (int)errorReturns.SHUTDOWN_FAILED;
 				}
 			}
 				((CLRObjectRecord)CLRObjectData[i]).ObjectInstance = null;
@@ -548,7 +548,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -8;
+				return (int)errorReturns.DISPOSE_FAILED;
 			}
 		}
 
@@ -691,13 +691,13 @@ internal static class CLRControlModule
 				catch (Exception ex)
 				{
 					lastErrorMsg = ex.Message;
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}
 
 				if (assembly == null)
 				{
 					lastErrorMsg = axml.Assembly + " Assembly not found";
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}
 
 				newRecord = new CLRObjectRecord();
@@ -721,7 +721,7 @@ internal static class CLRControlModule
 			else if (axml.lastErrorMsg != null && axml.lastErrorMsg.Length > 0)
 			{
 				lastErrorMsg = axml.lastErrorMsg;
-				return -3;
+				return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 			}
 
 			// Assembly-Descriptor was no good. try again as before
@@ -952,7 +952,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -3;
+				return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 			}
 
 			if (assembly == null)
@@ -962,7 +962,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -3;
+				return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 			}
 		}
 
@@ -1008,7 +1008,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -3;
+				return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 			}
 		}
 
@@ -1111,7 +1111,7 @@ internal static class CLRControlModule
 						{
 							LogMessage(lastErrorMsg);
 						}
-						return -4;
+						return (int)errorReturns.NAMESPACE_CLASS_NOT_FOUND;
 					}
 				}
 
@@ -1137,7 +1137,7 @@ internal static class CLRControlModule
 			{
 				LogMessage(lastErrorMsg);
 			}
-			return -5;
+			return (int)errorReturns.NAMESPACE_CLASS_FAILED;
 		}
 
 		if ( classType == null )
@@ -1147,7 +1147,7 @@ internal static class CLRControlModule
 			{
 				LogMessage(lastErrorMsg);
 			}
-			return -4;
+			return (int)errorReturns.NAMESPACE_CLASS_NOT_FOUND;
 		}
 
  		((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ProgID_Class   = NameSpace_Class;
@@ -1239,7 +1239,7 @@ internal static class CLRControlModule
 						{
 							LogMessage(lastErrorMsg);
 						}
-						return -9;
+						return (int)errorReturns.EVENT_HANDLERS_FAILED;
 					}
 
 					break;
@@ -1457,7 +1457,7 @@ internal static class CLRControlModule
 		Control	container;
 		Control	ctl = null;
 
-		if (((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj == null || ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj.Handle == (IntPtr)0)
+		if (((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj == null || ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj.Handle == IntPtr.Zero)
 		{
 			return S_OK;
 		}
@@ -1580,7 +1580,7 @@ internal static class CLRControlModule
 				LogMessage("Object not found");
 			}
 			lastErrorMsg = "Internal error: Object not found";
-			return -11;
+			return (int)errorReturns.OBJECT_NOT_FOUND;
 		}
 
 		// resolve all SolbenorObj references to a real syrstem object reference
@@ -1765,7 +1765,7 @@ internal static class CLRControlModule
 					{
 						LogMessage(lastErrorMsg);
 					}
-					return -10;
+					return (int)errorReturns.METHOD_FAILED;
 				}
  			}
 			else
@@ -1792,7 +1792,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -2;
+				return (int)errorReturns.METHOD_NOT_FOUND;
 			}
 		}
 		else
@@ -1854,7 +1854,7 @@ internal static class CLRControlModule
 				{
 					LogMessage(lastErrorMsg);
 				}
-				return -10;
+				return (int)errorReturns.METHOD_FAILED;
 			}
 		}
 		// now look at the USerID, marshal the results if need be.
@@ -1869,7 +1869,7 @@ internal static class CLRControlModule
 				{
 					LogMessage("Unable to marshal");
 				}
-				return -10;
+				return (int)errorReturns.METHOD_FAILED;
 			}
 		}
 		// Init runs before any AddParm, so parameters from the previous call are dropped. The
@@ -1882,12 +1882,12 @@ internal static class CLRControlModule
 			methParams[0] = Items[i];
 			if (AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,methParams) != S_OK)
 			{
-				return -10;
+				return (int)errorReturns.METHOD_FAILED;
 			}
 		}
 		if (AddMarshalParams(objRec.MrMarshal,objRec.MrMarshalObj,results) != S_OK)
 		{
-			return -10;
+			return (int)errorReturns.METHOD_FAILED;
 		}
 		MarshalMakeShare(objRec.MrMarshal,objRec.MrMarshalObj);
 		lastErrorMsg = "No Error";
@@ -1896,7 +1896,7 @@ internal static class CLRControlModule
 		// stored such a result as a new handle. Primitives, strings, DateTime and null give 0.
 		if ( results[0] != null  && Type.GetTypeCode(results[0].GetType()) == TypeCode.Object)
 		{
-			return 1;
+			return (int)errorReturns.RETURN_IS_OBJECT;
 		}
 		return S_OK;
 	}
@@ -2052,7 +2052,7 @@ internal static class CLRControlModule
 			{
 				lastErrorMsg = "AddMarshalParams Failed";
 			}
-			return -10;
+			return (int)errorReturns.METHOD_FAILED;
 		}
 
 	return S_OK;
@@ -2091,7 +2091,7 @@ internal static class CLRControlModule
 			LogMessage("FocusFirstCTL");
 		}
 
-		if (((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj == null || ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj.Handle == (IntPtr)0)
+		if (((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj == null || ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ContainerObj.Handle == IntPtr.Zero)
 		{
 			return S_OK;
 		}
@@ -2122,9 +2122,9 @@ internal static class CLRControlModule
 			foundit = ctlEnum.MoveNext();
 			if (foundit)
 			{
-				// Key code 9 unshifted with lastTabIdx -1 makes every tab stop a candidate, so the
+				// Tab unshifted with lastTabIdx -1 makes every tab stop a candidate, so the
 				// lowest index wins.
-				TabZtree(ctlEnum, ref lastTabIdx, ref maxTabIdx, ref ctlFind,ref ctlwin32Focus, 9, 0);
+				TabZtree(ctlEnum, ref lastTabIdx, ref maxTabIdx, ref ctlFind,ref ctlwin32Focus, (int)Keys.Tab, 0);
 			}
 		}
 
@@ -2165,7 +2165,7 @@ internal static class CLRControlModule
 			{
 				
 				// Forward: keeps the smallest TabIndex above the current one.
-				if ( 9 == keyCode && shifted == 0 )    // go from low to high ( from 0 )
+				if ( (int)Keys.Tab == keyCode && shifted == 0 )    // go from low to high ( from 0 )
 				{
 					if ( ctl.TabIndex > lastTabIdx )
 					{
@@ -2183,14 +2183,14 @@ internal static class CLRControlModule
 					}
 	  
 					// In both directions the lowest-index tab stop is tracked as the fallback
-					// target. Key codes other than 9 select nothing.
+					// target. Key codes other than Tab select nothing.
 					if ( ctl.TabIndex < firstTabidx)
 					{
 						firstTabidx = ctl.TabIndex;
 						firstTabCtl = ctl;
 					}
 				}
-				else if ( 9 == keyCode && shifted == 1 )  // go from high down to low ( to 0 )
+				else if ( (int)Keys.Tab == keyCode && shifted == 1 )  // go from high down to low ( to 0 )
 				{
 					// Backward: keeps the largest TabIndex below the current one.
 					if ( ctl.TabIndex < lastTabIdx )
