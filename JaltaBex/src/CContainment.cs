@@ -57,25 +57,25 @@ namespace JaltaBex {
 		}
 
 		public IntPtr AddToContainer (ref object Obj, int inTop, int inLeft, int inRight, int inBottom) {
-			Control NowFor = (Control) Obj;
+			Control ctrl = (Control) Obj;
 			// Place and size are applied only when right and bottom are positive, e.g. top 10 and
 			// bottom 40 give height 30. Otherwise the control keeps its own place and size.
 			if (inRight > 0 && inBottom > 0) {
-				NowFor.Top = inTop;
-				NowFor.Left = inLeft;
-				NowFor.Height = inBottom - inTop;
-				NowFor.Width = inRight - inLeft;
+				ctrl.Top = inTop;
+				ctrl.Left = inLeft;
+				ctrl.Height = inBottom - inTop;
+				ctrl.Width = inRight - inLeft;
 			}
-			NowFor.Anchor = AnchorStyles.Left;
-			this.Controls.Add (NowFor);
-			NowFor.Visible = true;
-			NowFor.Enabled = true;
-			NowFor.Select ();
+			ctrl.Anchor = AnchorStyles.Left;
+			this.Controls.Add (ctrl);
+			ctrl.Visible = true;
+			ctrl.Enabled = true;
+			ctrl.Select ();
 			// The native handle lets the legacy side address the embedded control.
-			return NowFor.Handle;
+			return ctrl.Handle;
 		}
 
-		public void SHowContainerControls () {
+		public void ShowContainerControls () {
 			this.Invalidate (true);
 			this.Update ();
 		}

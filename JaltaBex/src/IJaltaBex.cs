@@ -20,7 +20,7 @@ public struct windowRect
     public int bottom;
 }
 /// <summary>
-/// Box_loadType - Load Types available to load Assembly
+/// Load Types available to load Assembly
 /// </summary>
 public enum loadTypes
 {
@@ -33,7 +33,7 @@ public enum loadTypes
 };
 
 /// <summary>
-/// Box_errorReturns - Error codes used by LoadEntity, LoadNameSpaceClass,
+/// Error codes used by LoadEntity, LoadNameSpaceClass,
 /// and ExecFunction
 /// </summary>
 public enum errorReturns
@@ -67,7 +67,7 @@ namespace JaltaBex
         private Type eventType;
         private bool bIs64bit;
         private string lastErrorMsg;
-        private Object loadedeventObj;
+        private Object loadedEventObj;
         private Module loadedModule;
         private Object loadedObject;
         private Type MrMarshal;
@@ -84,7 +84,7 @@ namespace JaltaBex
             assy = null;
             containerObj = null;
             errClassNotFound = "Namespace - Class Not Found ";
-            loadedeventObj = null;
+            loadedEventObj = null;
             loadedModule = null;
             MrMarshalObj = null;
             GetModulePath();
@@ -151,15 +151,15 @@ namespace JaltaBex
 
         public void JaltaBexDispose()
         {
-            Object[] pArameters = new Object[1];
+            Object[] parameters = new Object[1];
             // Handlers are unhooked before the container is destroyed, while the loaded object is
             // still valid.
-            if (this.loadedeventObj != null)
+            if (this.loadedEventObj != null)
             {
                 MethodInfo method = this.eventType.GetMethod("UnHookHandlers");
-                pArameters[0] = this.loadedObject;
-                method.Invoke(this.loadedeventObj, pArameters);
-                this.loadedeventObj = null;
+                parameters[0] = this.loadedObject;
+                method.Invoke(this.loadedEventObj, parameters);
+                this.loadedEventObj = null;
             }
             if (this.containerObj == null)
                 return;
@@ -206,10 +206,10 @@ namespace JaltaBex
         {
             AssemblyName aName = new AssemblyName();
             StringBuilder sb = new StringBuilder(256);
-            string cstrhldr = ", ";
+            string separator = ", ";
             int i, j;
             loadTypes ltype = 0;
-            string loadType;
+            string displayName;
             string subfilePath;
             byte[] key = new byte[8];
             byte lftnib;
@@ -379,32 +379,32 @@ namespace JaltaBex
                 sb.Append(assemblyName);
                 if (assemblyVersion.Length > 0)
                 {
-                    sb.Append(cstrhldr);
+                    sb.Append(separator);
                     sb.Append("Version="); sb.Append(assemblyVersion);
                 }
                 if (strongName.Length > 0)
                 {
-                    sb.Append(cstrhldr);
+                    sb.Append(separator);
                     sb.Append("publicKeyToken="); sb.Append(strongName);
                 }
                 if (culture.Length > 0)
                 {
-                    sb.Append(cstrhldr);
+                    sb.Append(separator);
                     sb.Append("culture="); sb.Append(culture);
                 }
-                loadType = sb.ToString();
+                displayName = sb.ToString();
                 this.lastErrorMsg = sb.ToString();
             }
             else
             {
-                loadType = assemblyName;
+                displayName = assemblyName;
                 this.lastErrorMsg = assemblyName;
             }
             // Assembly.Load throws when it cannot resolve the name; <module folder>\<name>.dll is
             // tried next.
             try
             {
-                assy = Assembly.Load(loadType);
+                assy = Assembly.Load(displayName);
             }
             catch (Exception)
             {
@@ -473,7 +473,7 @@ namespace JaltaBex
             string NameSpace_Class,
             int NoLoad,
             int CtlInfoHandle,
-            [In(),MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref object[] pArameters)
+            [In(),MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref object[] parameters)
         {
             Type eClassType;
             int iRet = 0;
@@ -490,16 +490,16 @@ namespace JaltaBex
             try {
                 if (NoLoad == 0 && eClassType != null)
                 {
-                    BindingFlags srchter = BindingFlags.IgnoreCase 
+                    BindingFlags flags = BindingFlags.IgnoreCase 
                                  | BindingFlags.Instance
                                  | BindingFlags.Public 
                                  | BindingFlags.NonPublic;
                     // A null first element stands for "no constructor arguments". The caller must
                     // send at least one element, or indexing it throws.
-                    if (pArameters[0] != null)
-                        loadedObject = Activator.CreateInstance(eClassType, srchter, null, pArameters, null);
+                    if (parameters[0] != null)
+                        loadedObject = Activator.CreateInstance(eClassType, flags, null, parameters, null);
                     else 
-                        loadedObject = Activator.CreateInstance(eClassType, srchter, null, null, null);
+                        loadedObject = Activator.CreateInstance(eClassType, flags, null, null, null);
                     if (loadedObject == null)
                     {
                         this.lastErrorMsg = this.errClassNotFound + NameSpace_Class;
@@ -836,14 +836,14 @@ namespace JaltaBex
                     }
                     if (handle != null)
                     {
-                        loadedeventObj = handle.Unwrap();
-                        eventType = loadedeventObj.GetType();
+                        loadedEventObj = handle.Unwrap();
+                        eventType = loadedEventObj.GetType();
                         method = eventType.GetMethod("SetupHandlers");
                         args[0] = loadedObject;
                         args[1] = CtlInfoHandle;
                         try
                         {
-                            method.Invoke(loadedeventObj, args);
+                            method.Invoke(loadedEventObj, args);
                         }
                         catch (Exception x)
                         {
@@ -887,7 +887,7 @@ namespace JaltaBex
             int MAXTABIDX = 0x0FFFFFFF;
             int _lastTabidx = -1;
             int _firstTabidx = MAXTABIDX;
-            bool _retPair;
+            bool _found;
             Control _focusCtl = null;
             Control _firstTabCtl = null;
             Control _ctl = null;
@@ -898,16 +898,16 @@ namespace JaltaBex
             if (ctlEnum == null)
                 return 0;
             //Get first element of enumeration
-            _retPair = ctlEnum.MoveNext();
+            _found = ctlEnum.MoveNext();
             _ctl = (Control)ctlEnum.Current;
             if (!_ctl.HasChildren)
                 return 0;
 
             ctlEnum = _ctl.Controls.GetEnumerator();
-            while (_retPair)
+            while (_found)
             {
-                _retPair = ctlEnum.MoveNext();
-                if (_retPair)
+                _found = ctlEnum.MoveNext();
+                if (_found)
                     TabZtree(ctlEnum, ref _lastTabidx, ref _firstTabidx,
                         ref _firstTabCtl, ref _focusCtl, (int)Keys.Tab, 0);
             }
@@ -928,7 +928,7 @@ namespace JaltaBex
             int MAXTABIDX = 0x0FFFFFFF;
             int _lastTabidx = -1;
             int _firstTabidx = MAXTABIDX;
-            bool _retPair;
+            bool _found;
             Control _focusCtl = null;
             Control _firstTabCtl = null;
             Control _ctl = null;
@@ -951,16 +951,16 @@ namespace JaltaBex
             if (ctlEnum == null)
                 return 0;
             //Get first element of enumeration
-            _retPair = ctlEnum.MoveNext();
+            _found = ctlEnum.MoveNext();
             _ctl = (Control)ctlEnum.Current;
             if ( !_ctl.HasChildren )
                 return 0;
 
             ctlEnum = _ctl.Controls.GetEnumerator();
-            while (_retPair)
+            while (_found)
             {
-                _retPair = ctlEnum.MoveNext();
-                if (_retPair)
+                _found = ctlEnum.MoveNext();
+                if (_found)
                     TabZtree(ctlEnum, ref _lastTabidx, ref _firstTabidx,
                         ref _firstTabCtl, ref _focusCtl, keyCode, shifted);
             }
@@ -985,9 +985,9 @@ namespace JaltaBex
         public void TabZtree(IEnumerator ctlEnum, ref int lastTabidx, ref int firstTabidx,
             ref Control firstTabCtl, ref Control focusCtl, int keyCode, int shifted)
         {
-            bool _ret = true;
+            bool _found = true;
             Control _ctl = null;
-            while (_ret)
+            while (_found)
             {
                 _ctl = (Control)ctlEnum.Current;
 
@@ -1040,7 +1040,7 @@ namespace JaltaBex
                         }
                     }
                 }
-                _ret = ctlEnum.MoveNext();
+                _found = ctlEnum.MoveNext();
             }
         }//End TabZtree
     }//End IJaltaBex

@@ -71,7 +71,7 @@ namespace CLRCtlModule {
       return ctrl.Handle;
     }
     // ---------------------------------
-    public void SHowContainerControls() {
+    public void ShowContainerControls() {
       // Invalidate with true repaints child controls too, and Update paints at once.
       this.Invalidate(true); this.Update();
 

@@ -353,9 +353,9 @@ internal static class CLRControlModule
 				LogMessage("SetCtlTab - export successful");
 			}
 
-			JaltaBexDisposeDelegate atnd = new JaltaBexDisposeDelegate(JaltaBexDispose);
-			gchJaltaBexDispose = GCHandle.Alloc(atnd);
-			ip = Marshal.GetFunctionPointerForDelegate(atnd);
+			JaltaBexDisposeDelegate jbdd = new JaltaBexDisposeDelegate(JaltaBexDispose);
+			gchJaltaBexDispose = GCHandle.Alloc(jbdd);
+			ip = Marshal.GetFunctionPointerForDelegate(jbdd);
 			NativeDlgtHandler("JaltaBexDispose",ip);
 
 			if (logging)
@@ -654,12 +654,12 @@ internal static class CLRControlModule
 	{
 		AssemblyName	assName  = new AssemblyName();
 		System.Text.StringBuilder sb  = new System.Text.StringBuilder(256);
-		string seperator = ", ";
+		string separator = ", ";
 		int x;
 		int y;
 		int z;
 		loadTypes loadedTypes = 0;
-		string asname;
+		string displayName;
 		string asDll;
 		byte[] pubKeyToken = new byte[8];
 		byte hixx;
@@ -667,7 +667,7 @@ internal static class CLRControlModule
 		byte temp;
 		string mdName;
 
-		System.Reflection.Module mBox = null;
+		System.Reflection.Module loadedModule = null;
 		Assembly assembly = null;
 		AssemblyXML axml;
 		CLRObjectRecord newRecord = new CLRObjectRecord();
@@ -881,23 +881,23 @@ internal static class CLRControlModule
 			sb.Append(assemblyName);
 			if (assemblyVersion.Length > 0)
 			{
-				sb.Append(seperator);
+				sb.Append(separator);
 				sb.Append("Version=");
 				sb.Append(assemblyVersion);
 			}
 			if (strongName.Length > 0)
 			{
-				sb.Append(seperator);
+				sb.Append(separator);
 				sb.Append("publicKeyToken=");
 				sb.Append(strongName);
 			}
 			if (culture.Length > 0)
 			{
-				sb.Append(seperator);
+				sb.Append(separator);
 				sb.Append("culture=");
 				sb.Append(culture);
 			}
-			asname = sb.ToString();
+			displayName = sb.ToString();
 
 			// The display name is stored up front, so a later "Assembly not found" message names
 			// what was requested.
@@ -905,7 +905,7 @@ internal static class CLRControlModule
 		}
 		else
 		{
-			asname = assemblyName;
+			displayName = assemblyName;
 			lastErrorMsg = assemblyName;
 		}
 
@@ -916,7 +916,7 @@ internal static class CLRControlModule
 		{
 			// A failed Load is only logged. The next step tries name.dll in the host module
 			// folder.
-			assembly = Assembly.Load(asname);
+			assembly = Assembly.Load(displayName);
 		}
 		catch (Exception ex)
 		{
@@ -981,13 +981,13 @@ internal static class CLRControlModule
 		
 
 		// A module is selected only when moduleName differs from the manifest file name, ignoring
-		// case. When GetModule finds nothing, mBox stays null and types are looked up in the whole
-		// assembly.
+		// case. When GetModule finds nothing, loadedModule stays null and types are looked up in the
+		// whole assembly.
 		if ( moduleName != null && moduleName.Length > 0 && string.Compare(moduleName,mdName,true) != 0 )
 		{
 			try
 			{
-				mBox = assembly.GetModule(moduleName);
+				loadedModule = assembly.GetModule(moduleName);
 			}
 			catch (Exception ex)
 			{
@@ -1018,7 +1018,7 @@ internal static class CLRControlModule
 		newRecord.SolbenorHandle = CLRObjId;
 		SolbenorHandle = newRecord.SolbenorHandle;
 		newRecord.AssemblyHandle          = assembly;
-		newRecord.ModuleHandle   = mBox;
+		newRecord.ModuleHandle   = loadedModule;
 		CLRObjectData.Add(newRecord);
 		CLRObjRecIndex = CLRObjectData.Count-1;
 
@@ -1177,7 +1177,7 @@ internal static class CLRControlModule
 	{
 		object[]	methParams = new object[2];
 		int	i;
-		MethodInfo	handlerTabInfo;
+		MethodInfo	method;
 		string fullname;
 		System.Runtime.Remoting.ObjectHandle h = null;
 
@@ -1213,12 +1213,12 @@ internal static class CLRControlModule
 
 					// The handler type must expose SetupHandlers(object, int) and
 					// UnHookHandlers(object), which dispose and shutdown call later.
-					handlerTabInfo = evInstanceType.GetMethod("SetupHandlers");
+					method = evInstanceType.GetMethod("SetupHandlers");
 					methParams[0] = loadedObject;
 					methParams[1] = CtlInfoHandle;
 					try
 					{
-						handlerTabInfo.Invoke(((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).EventObjInstance, methParams);
+						method.Invoke(((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).EventObjInstance, methParams);
 					}
 					catch(Exception ex)
 					{
@@ -1430,7 +1430,7 @@ internal static class CLRControlModule
 		// Sentinel above any real TabIndex, so the first tab stop seen always becomes the lowest.
 		int  maxTabIdx = 0x0fffffff;
 		int  lastTabIdx  = -1;
-		int	hWndIdx;
+		int	index;
 		IEnumerator ctlEnum;
 
 		if (logging)
@@ -1438,16 +1438,16 @@ internal static class CLRControlModule
 			LogMessage("SetCtlTab");
 		}
 
-		for(hWndIdx = 0; hWndIdx < CLRObjectData.Count; hWndIdx++)
+		for(index = 0; index < CLRObjectData.Count; index++)
 		{
-			if ( ((CLRObjectRecord)CLRObjectData[hWndIdx]).SolbenorHandle == SolbenorHandle )
+			if ( ((CLRObjectRecord)CLRObjectData[index]).SolbenorHandle == SolbenorHandle )
 			{
-				CLRObjRecIndex = hWndIdx;
+				CLRObjRecIndex = index;
 				break;
 			}
 		}
 
-		if ( hWndIdx == CLRObjectData.Count )
+		if ( index == CLRObjectData.Count )
 		{
 			return S_OK;
 		}
