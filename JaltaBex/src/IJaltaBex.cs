@@ -212,9 +212,7 @@ namespace JaltaBex
             string displayName;
             string subfilePath;
             byte[] key = new byte[8];
-            byte lftnib;
-            byte rtnib;
-            byte btekey;
+            byte highNibble;
             string cmpModuleName;
             int ipublickey = 0;
 
@@ -270,7 +268,7 @@ namespace JaltaBex
             if (strongName.Length > 0)
             {
                 ltype |= loadTypes.STRONG;
-                btekey = 0;
+                highNibble = 0;
                 // Hex parse for the key token: an even index sets the high nibble and continues;
                 // an odd index ORs in the low nibble and stores one byte. Example: "1f" gives 0x10
                 // | 0x0f = 0x1f.
@@ -284,79 +282,64 @@ namespace JaltaBex
                     case 'a':
                         if (j == 0)
                         {
-                            btekey = (byte)0xa0;
+                            highNibble = 0xa0;
                             continue;
                         }
-                        rtnib = (byte)0x0a;
-                        lftnib = (byte)(btekey | rtnib);
                         // key holds 8 bytes, so a token longer than 16 characters overflows it and
                         // throws IndexOutOfRangeException.
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0a);
                         break;
                     case 'b':
                         if (j == 0)
                         {
-                            btekey = (byte)0xb0;
+                            highNibble = 0xb0;
                             continue;
                         }
-                        rtnib = (byte)0x0b;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0b);
                         break;
                     case 'c':
                         if (j == 0)
                         {
-                            btekey = (byte)0xc0;
+                            highNibble = 0xc0;
                             continue;
                         }
-                        rtnib = (byte)0x0c;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0c);
                         break;
                     case 'd':
                         if (j == 0)
                         {
-                            btekey = (byte)0xd0;
+                            highNibble = 0xd0;
                             continue;
                         }
-                        rtnib = (byte)0x0d;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0d);
                         break;
                     case 'e':
                         if (j == 0)
                         {
-                            btekey = (byte)0xe0;
+                            highNibble = 0xe0;
                             continue;
                         }
-                        rtnib = (byte)0x0e;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0e);
                         break;
                     case 'f':
                         if (j == 0)
                         {
-                            btekey = (byte)0xf0;
+                            highNibble = 0xf0;
                             continue;
                         }
-                        rtnib = (byte)0x0f;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | 0x0f);
                         break;
                     default:
                         // For a digit, the low four bits of the character code are its value,
                         // since '0' through '9' are 0x30 through 0x39; for '7', 0x37 & 0x0f = 7.
                         if (j == 0)
                         {
-                            btekey = (byte)strongName[i];
-                            btekey &= (byte)0x0f;
-                            btekey <<= 4;
+                            highNibble = (byte)strongName[i];
+                            highNibble &= 0x0f;
+                            highNibble <<= 4;
                             continue;
                         }
-                        rtnib = (byte)strongName[i];
-                        rtnib &= (byte)0x0f;
-                        lftnib = (byte)(btekey | rtnib);
-                        key[ipublickey++] = lftnib;
+                        key[ipublickey++] = (byte)(highNibble | (strongName[i] & 0x0f));
                         break;
 
                     }

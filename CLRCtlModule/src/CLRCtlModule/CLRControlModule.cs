@@ -662,9 +662,7 @@ internal static class CLRControlModule
 		string displayName;
 		string asDll;
 		byte[] pubKeyToken = new byte[8];
-		byte hixx;
-		byte lowx;
-		byte temp;
+		byte highNibble;
 		string mdName;
 
 		System.Reflection.Module loadedModule = null;
@@ -770,7 +768,7 @@ internal static class CLRControlModule
 
 		    loadedTypes |= loadTypes.STRONG;
        	
-			hixx = (byte)0;
+			highNibble = 0;
 			// Decodes a hex public key token, two characters per byte, high digit first. Only
 			// digits and lowercase a to f are read as hex. Example: "b7" gives high 176 (0xB0) and
 			// low 7, so the byte is 183 (0xB7).
@@ -782,77 +780,62 @@ internal static class CLRControlModule
 				case 'a' :
 					  if (y == 0)
 					  {
-   					       hixx = 160;
+   					       highNibble = 160;
 						   break;
 					  }
-					  lowx  = (byte)10;
-					  temp = (byte)(hixx | lowx);
  					  // pubKeyToken holds 8 bytes, so strongName must not exceed 16 hex digits.
  					  // Fewer digits leave trailing zero bytes.
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 10);
    					  break;
 				case 'b' :
 					  if (y == 0)
 					  {
-   					       hixx = 176;
+   					       highNibble = 176;
 						   break;
 					  }
-					  lowx  = (byte)11;
-					  temp = (byte)(hixx | lowx);
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 11);
    					  break;
 				case 'c' :
 					  if (y == 0)
 					  {
-   					       hixx = 192;
+   					       highNibble = 192;
 						   break;
 					  }
-					  lowx  = (byte)12;
-					  temp = (byte)(hixx | lowx);
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 12);
    					  break;
 				case 'd' :
 					  if (y == 0)
 					  {
-   					       hixx = 208;
+   					       highNibble = 208;
 						   break;
 					  }
-					  lowx  = (byte)13;
-					  temp = (byte)(hixx | lowx);
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 13);
    					  break;
 				case 'e' :
 					  if (y == 0)
 					  {
-   					       hixx = 224;
+   					       highNibble = 224;
 						   break;
 					  }
-					  lowx  = (byte)14;
-					  temp = (byte)(hixx | lowx);
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 14);
    					  break;
 				case 'f' :
 					  if (y == 0)
 					  {
-   					       hixx = 240;
+   					       highNibble = 240;
 						   break;
 					  }
-					  lowx  = (byte)15;
-					  temp = (byte)(hixx | lowx);
- 					  pubKeyToken[z++] = temp;
+ 					  pubKeyToken[z++] = (byte)(highNibble | 15);
    					  break;
 				default:
 					  if (  y == 0)
 					  {
-						   hixx  = (byte)strongName[x];
-						   hixx &= 0x0f;
-						   hixx <<= 4;
+						   highNibble = (byte)strongName[x];
+						   highNibble &= 0x0f;
+						   highNibble <<= 4;
 						   break;
 					  }
-					  lowx  = (byte)strongName[x];
-					  lowx &= 0x0f;
-					  temp = (byte)(hixx | lowx);
-					  pubKeyToken[z++] = temp;
+					  pubKeyToken[z++] = (byte)(highNibble | (strongName[x] & 0x0f));
 					  break;
 				}
 			   x++;
