@@ -355,7 +355,7 @@ namespace JaltaBex
 
             if (culture.Length > 0)
                 ltype |= loadTypes.CULTURE;
-            if (((int)ltype & (int)(loadTypes.STRONG | loadTypes.CULTURE | loadTypes.VERSION)) > 0)
+            if ((ltype & (loadTypes.STRONG | loadTypes.CULTURE | loadTypes.VERSION)) > 0)
             {
                 // The display name lists only the parts that were given: the loader rejects an
                 // empty Version or publicKeyToken.
@@ -413,9 +413,7 @@ namespace JaltaBex
                 }
                 if (assy == null)
                 {
-                    string coreerr = this.lastErrorMsg;
-                    coreerr += " Assembly not found";
-                    this.lastErrorMsg = coreerr;
+                    this.lastErrorMsg += " Assembly not found";
                     return (int)errorReturns.ASSEMBLY_NOT_FOUND;
                 }
             }
@@ -654,7 +652,6 @@ namespace JaltaBex
 
         public int LoadContainer(int containerHandle, int inTop, int inLeft, int inRight, int inBottom, ref int controlHandle)
         {
-            IntPtr iptr = IntPtr.Zero;
             Control oControl = (Control)loadedObject;
             if (this.loadedObject != null)
             {
@@ -665,8 +662,7 @@ namespace JaltaBex
             }
             // Requires an earlier call to GetContainer, since containerObj would otherwise be
             // null.
-            iptr = this.containerObj.AddToContainer(ref this.loadedObject, inTop,inLeft,inRight,inBottom);
-            controlHandle = (int)iptr;
+            controlHandle = (int)this.containerObj.AddToContainer(ref this.loadedObject, inTop,inLeft,inRight,inBottom);
             // Initial focus is set once the control is inside the container.
             this.FocusFirstCTL();
             return 0;

@@ -62,7 +62,7 @@ namespace CLRCtlModule {
         ctrl.Height = inBottom - inTop;
         ctrl.Width = inRight - inLeft;
       }
-      ctrl.Anchor =  (AnchorStyles)AnchorStyles.Left;
+      ctrl.Anchor =  AnchorStyles.Left;
       this.Controls.Add(ctrl);
 
       ctrl.Visible = true;

@@ -1321,7 +1321,6 @@ internal static class CLRControlModule
 		// The instance must be a Control or null. A null cast is allowed, and the sizing below is
 		// skipped.
 		Control	 ctrl = (Control)obj;
-		int delta;
 
 		if (logging)
 		{
@@ -1332,13 +1331,11 @@ internal static class CLRControlModule
 		{
 			// The rectangle only grows to fit the control. Example: left 10, right 50 and a width
 			// of 100 move right to 110.
-			delta = inRight - inLeft;
-			if ( delta < ctrl.Width)
+			if ( inRight - inLeft < ctrl.Width)
 			{
 			 	inRight = ctrl.Width + inLeft;
 			}
-			delta = inBottom - inTop;
-			if ( delta < ctrl.Height)
+			if ( inBottom - inTop < ctrl.Height)
 			{
 			 	inBottom = ctrl.Height + inTop;
 			}
@@ -1367,7 +1364,6 @@ internal static class CLRControlModule
 		object   obj    = ((CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ObjectInstance;
 		IntPtr	 ctlwHnd = IntPtr.Zero;
 		Control	 ctrl = (Control)obj;
-		int delta;
 
 		if (logging)
 		{
@@ -1376,13 +1372,11 @@ internal static class CLRControlModule
 
 		if ( obj != null )
 		{
-			delta = inRight - inLeft;
-			if ( delta < ctrl.Width)
+			if ( inRight - inLeft < ctrl.Width)
 			{
 			 	inRight = ctrl.Width + inLeft;
 			}
-			delta = inBottom - inTop;
-			if ( delta < ctrl.Height)
+			if ( inBottom - inTop < ctrl.Height)
 			{
 			 	inBottom = ctrl.Height + inTop;
 			}
@@ -1988,7 +1982,7 @@ internal static class CLRControlModule
 				rec.ObjectInstance = args[0];
 				CLRObjectData.Add(rec);
 				// The runtime receives the handle number in place of the object.
-				methParams[0] = (uint)rec.SolbenorHandle;
+				methParams[0] = rec.SolbenorHandle;
 				break;
 		  // A null argument is passed through as null.
 		  case TypeCode.Empty:
@@ -2230,7 +2224,7 @@ internal static class CLRControlModule
 		{
 		 for(i = 0;i < CLRObjectData.Count;++i)
 		 {
-				if ( (long)((CLRObjectRecord)CLRObjectData[i]).SolbenorHandle == lx )
+				if ( ((CLRObjectRecord)CLRObjectData[i]).SolbenorHandle == lx )
 				{
 					CLRObjRecIndex = i;
 					break;
